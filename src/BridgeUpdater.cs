@@ -93,6 +93,7 @@ namespace TorleRel {
         }
     }
     public sealed class BridgeUpdateJob { public string TargetName; public string Version; public string Hash; public string OriginalHash; public string Nonce; public long Size; public int ParentPid; public long ParentStarted; }
+    internal interface IBridgeUpdateRuntime { bool WaitForParent(int pid, long started); int Start(string path, string arguments); bool WaitForReady(int pid, string readyFile, string nonce); void Stop(int pid); }
     internal sealed class BridgeUpdateRuntime : IBridgeUpdateRuntime {
         private Process child;
         /// <summary>

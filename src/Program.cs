@@ -133,50 +133,58 @@ namespace TorleRel
             }
         }
 
+        // --- ที่อยู่ของเว็บแอพ (ใช้ทั้งตอนเปิดเว็บแอพและตอนตรวจอัปเดต) ---
+        internal static string ResolveServerUrl(string[] args)
+        {
+            // Later sources win. The first argument beats .bridge_config.json, which beats
+            // SERVER_URL.txt, which beats this default.
+            string targetUrl = "https://webapp.example";
+            
+            // อ่าน URL จาก SERVER_URL.txt สำหรับติดตั้ง Custom Server
+            string serverUrlPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SERVER_URL.txt");
+            if (File.Exists(serverUrlPath))
+            {
+                string customUrl = File.ReadAllText(serverUrlPath).Trim();
+                if (!string.IsNullOrEmpty(customUrl) && customUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase) && !customUrl.Contains("localhost") && !customUrl.Contains("127.0.0.1"))
+                {
+                    targetUrl = customUrl;
+                }
+            }
+
+            // อ่าน URL จาก .bridge_config.json
+            string configJsonPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".bridge_config.json");
+            if (File.Exists(configJsonPath))
+            {
+                string json = File.ReadAllText(configJsonPath);
+                // พยายามแกะ appUrl หรือ webUrl ด้วย regex ง่ายๆ
+                Match match = Regex.Match(json, @"""(?:appUrl|webUrl)""\s*:\s*""([^""]+)""");
+                if (match.Success)
+                {
+                    string parsedUrl = match.Groups[1].Value.Trim();
+                    if (!string.IsNullOrEmpty(parsedUrl) && parsedUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase) && !parsedUrl.Contains("localhost") && !parsedUrl.Contains("127.0.0.1"))
+                    {
+                        targetUrl = parsedUrl;
+                    }
+                }
+            }
+            
+            // ถ้ามี argument url ส่งมาจาก batch
+            if (args != null && args.Length > 0 && !string.IsNullOrEmpty(args[0]) && args[0].StartsWith("http", StringComparison.OrdinalIgnoreCase))
+            {
+                // Unlike the file sources, this argument is not screened for local hosts.
+                targetUrl = args[0].Trim();
+            }
+
+            return targetUrl;
+        }
+
         // --- เมธอดสำหรับสั่งเปิดหน้าเว็บแอพ ---
         public static void LaunchSmartAppStandalone(string[] args)
         {
             try
             {
-                // Later sources win. The first argument beats .bridge_config.json, which beats
-                // SERVER_URL.txt, which beats this default.
-                string targetUrl = "https://webapp.example";
+                string targetUrl = ResolveServerUrl(args);
                 string clientHwid = TorleRel.HardwareIdProvider.GetHardwareId();
-                
-                // อ่าน URL จาก SERVER_URL.txt สำหรับติดตั้ง Custom Server
-                string serverUrlPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SERVER_URL.txt");
-                if (File.Exists(serverUrlPath))
-                {
-                    string customUrl = File.ReadAllText(serverUrlPath).Trim();
-                    if (!string.IsNullOrEmpty(customUrl) && customUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase) && !customUrl.Contains("localhost") && !customUrl.Contains("127.0.0.1"))
-                    {
-                        targetUrl = customUrl;
-                    }
-                }
-
-                // อ่าน URL จาก .bridge_config.json
-                string configJsonPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".bridge_config.json");
-                if (File.Exists(configJsonPath))
-                {
-                    string json = File.ReadAllText(configJsonPath);
-                    // พยายามแกะ appUrl หรือ webUrl ด้วย regex ง่ายๆ
-                    Match match = Regex.Match(json, @"""(?:appUrl|webUrl)""\s*:\s*""([^""]+)""");
-                    if (match.Success)
-                    {
-                        string parsedUrl = match.Groups[1].Value.Trim();
-                        if (!string.IsNullOrEmpty(parsedUrl) && parsedUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase) && !parsedUrl.Contains("localhost") && !parsedUrl.Contains("127.0.0.1"))
-                        {
-                            targetUrl = parsedUrl;
-                        }
-                    }
-                }
-                
-                // ถ้ามี argument url ส่งมาจาก batch
-                if (args != null && args.Length > 0 && !string.IsNullOrEmpty(args[0]) && args[0].StartsWith("http", StringComparison.OrdinalIgnoreCase))
-                {
-                    // Unlike the file sources, this argument is not screened for local hosts.
-                    targetUrl = args[0].Trim();
-                }
 
                 // กำจัด slash ท้ายบ้าน
                 targetUrl = targetUrl.TrimEnd('/');
