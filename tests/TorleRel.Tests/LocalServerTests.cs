@@ -76,6 +76,12 @@ namespace TorleRel.Tests
             Assert.Equal(204, Call("POST", "status?workspace=0", out body));
             Assert.Equal(204, Call("POST", "status?workspace=0", out body));
             Assert.True(activity.CanInstall(false, false, false, later));
+
+            // A missing value counts as an unknown workspace, which makes the bridge busy again.
+            System.Threading.Thread.Sleep(50);
+            DateTime before = DateTime.UtcNow;
+            Assert.Equal(204, Call("POST", "status", out body));
+            Assert.False(activity.CanInstall(false, false, false, before.AddSeconds(4.95)));
         }
 
         [Fact]
