@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Threading;
 using Xunit;
 
 namespace TorleRel.Tests
@@ -18,15 +17,13 @@ namespace TorleRel.Tests
             string google = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Google");
             string chrome = Path.Combine(google, "Chrome", "Application", "chrome.exe");
             bool placedGoogle = !Directory.Exists(google);
-            string log = Path.Combine(TestFiles.NewFolder(), "stubs.log");
-            Environment.SetEnvironmentVariable("STUBS_LOG", log);
+            string log = TestFiles.NewStubsLog();
             Directory.CreateDirectory(Path.GetDirectoryName(chrome));
             File.Copy(TestFiles.Stub("chrome.exe"), chrome, true);
             try
             {
                 action();
-                for (int i = 0; i < 100 && !File.Exists(log); i++) Thread.Sleep(100);
-                return File.ReadAllText(log);
+                return TestFiles.ReadStubsLog(log);
             }
             finally
             {
@@ -47,8 +44,7 @@ namespace TorleRel.Tests
         public void StartingTheBridgeServesTheCallsAndOpensTheWebApp()
         {
             TestFiles.ListPhones("emulator-5554\tdevice");
-            string path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(TestFiles.Stub("adb")) + Path.PathSeparator + path);
+            string path = TestFiles.PutStubsFirstOnPath();
             Process bridge = null;
             try
             {

@@ -47,16 +47,13 @@ namespace TorleRel.Tests
         [Fact]
         public void MirrorStartsThePhonesMirroringWindow()
         {
-            string log = Path.Combine(TestFiles.NewFolder(), "stubs.log");
-            Environment.SetEnvironmentVariable("STUBS_LOG", log);
-            string path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(TestFiles.Stub("scrcpy")) + Path.PathSeparator + path);
+            string log = TestFiles.NewStubsLog();
+            string path = TestFiles.PutStubsFirstOnPath();
             try
             {
                 string body;
                 Assert.Equal(204, Call("POST", "mirror?serial=emulator-5554", out body));
-                for (int i = 0; i < 100 && !File.Exists(log); i++) System.Threading.Thread.Sleep(100);
-                Assert.Equal("scrcpy -s emulator-5554", File.ReadAllText(log).Trim());
+                Assert.Equal("scrcpy -s emulator-5554", TestFiles.ReadStubsLog(log).Trim());
                 Assert.True(server.PhoneSessionActive);
             }
             finally
