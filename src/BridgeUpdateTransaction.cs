@@ -383,7 +383,13 @@ namespace TorleRel
                     catch (IOException) { }
                     Thread.Sleep(100);
                 }
-                // Timeout or an early helper exit counts as not started.
+                // Timeout or an early helper exit counts as not started; a helper still running is
+                // killed, so it cannot apply later without the checks above.
+                if (!process.HasExited)
+                {
+                    process.Kill();
+                    process.WaitForExit(10000);
+                }
                 return false;
             }
             finally { process.Dispose(); }

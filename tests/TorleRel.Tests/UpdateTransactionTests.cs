@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -43,6 +44,20 @@ namespace TorleRel.Tests
             BridgeUpdateTransaction.RetainHistory(root);
             Assert.Equal(new[] { "ccc", "ddd", "eee" },
                 Directory.GetDirectories(Path.Combine(root, ".bridge-update")).Select(d => Path.GetFileName(d).Substring(0, 3)).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void StartHelperEndsAHelperThatIsNotReadyInTime()
+        {
+            string directory = Path.Combine(TestFiles.NewFolder(), ".bridge-update", Job), pid = Path.Combine(directory, "pid");
+            Directory.CreateDirectory(directory);
+            BridgeUpdateTransaction.Save(directory, new BridgeUpdateJob { Nonce = Job });
+            // The helper records its pid, then stays running past the wait without getting ready.
+            File.WriteAllText(Path.Combine(directory, "updater.exe"), "#!/bin/sh\necho $$ > '" + pid + "'\nexec sleep 30\n");
+            Process.Start("chmod", "+x " + Path.Combine(directory, "updater.exe")).WaitForExit();
+
+            Assert.False(BridgeUpdateTransaction.StartHelper(directory));
+            Assert.Throws<ArgumentException>(() => Process.GetProcessById(int.Parse(File.ReadAllText(pid))));
         }
     }
 }
