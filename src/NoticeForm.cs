@@ -127,6 +127,8 @@ namespace TorleRel
                 try { this.Close(); } catch { }
             };
             autoCloseTimer.Start();
+            // A click may close the form first, so the timer, in no container, goes with the form.
+            this.Disposed += delegate { autoCloseTimer.Dispose(); };
         }
 
         protected override void OnPaint(PaintEventArgs e)
