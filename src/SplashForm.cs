@@ -30,6 +30,7 @@ namespace TorleRel
                 Icon appIcon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
                 if (appIcon != null) {
                     this.brandIcon = appIcon.ToBitmap();
+                    appIcon.Dispose();
                 }
             } catch { }
 
