@@ -1,12 +1,5 @@
 using System;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.IO;
-using System.IO.Compression;
-using System.Media;
-using System.Security.Principal;
-using System.Windows.Forms;
-using Microsoft.Win32;
 
 // ------------------------------------------------------------------
 // LOGGING ROTATION & PURGE MODULE

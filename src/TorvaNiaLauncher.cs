@@ -1,12 +1,5 @@
 using System;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Linq;
-using System.Windows.Forms;
 using System.Threading.Tasks;
-using System.Collections.Generic;
-using System.Xml.Serialization;
 
 namespace TorleRel
 {
