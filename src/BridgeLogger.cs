@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 
-// ------------------------------------------------------------------
-// LOGGING ROTATION & PURGE MODULE
-// ------------------------------------------------------------------
 namespace TorleRel
 {
     /// <summary>

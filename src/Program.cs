@@ -28,17 +28,13 @@ namespace TorleRel
                 }
                 catch { }
 
-                // --- UPDATE TRANSACTION GUARD START ---
                 if (BridgeUpdateTransaction.TryRunHelper(args)) return;
                 // Order matters: a helper run exits first, then ConfigureTrial must run before
                 // ShouldDeferLaunch and before IsTrial is read further down.
                 BridgeUpdateTransaction.ConfigureTrial(args);
                 if (BridgeUpdateTransaction.ShouldDeferLaunch(args)) return;
-                // --- UPDATE TRANSACTION GUARD END ---
 
-                // --- LOG RETENTION CLEANUP START ---
                 BridgeLogger.PurgeOldLogs(90);
-                // --- LOG RETENTION CLEANUP END ---
 
                 BridgeLogger.Log("Main starting...");
 
@@ -53,7 +49,6 @@ namespace TorleRel
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
 
-                // --- BLOCK ZIP EXTRACTION START ---
                 string currentFolder = AppDomain.CurrentDomain.BaseDirectory;
                 bool hasAdb = File.Exists(Path.Combine(currentFolder, "adb.exe"));
                 // This is a plain substring test on the base directory, so any folder path holding
@@ -71,7 +66,6 @@ namespace TorleRel
                         return;
                     }
                 }
-                // --- BLOCK ZIP EXTRACTION END ---
 
                 bool createdNew;
                 // The Global prefix makes the mutex visible across user sessions. Only the first
@@ -202,16 +196,13 @@ namespace TorleRel
                     targetUrl = targetUrl + sep + "hwid=" + Uri.EscapeDataString(clientHwid);
                 }
 
-                // --- UPDATE NOTICE URL INJECTION START ---
                 targetUrl = BridgeUpdateNotice.AddToUrl(targetUrl, clientHwid);
-                // --- UPDATE NOTICE URL INJECTION END ---
                 
                 string chrome = BridgeAppContext.FindGoogleChromeStatic();
                 // The app-window launch is tried first, then a direct Chrome start. Either one
                 // returns on success.
                 if (!string.IsNullOrEmpty(chrome) && File.Exists(chrome))
                 {
-                    // --- NATIVE WIN32 APP WINDOW INJECTION START ---
                     try
                     {
                         AppWindowController.Launch(chrome, targetUrl, true, false);
@@ -227,7 +218,6 @@ namespace TorleRel
                         }
                         catch { }
                     }
-                    // --- NATIVE WIN32 APP WINDOW INJECTION END ---
                 }
                 
                 // If Chrome exists but both launches failed, the default shell handler opens the
