@@ -9,8 +9,6 @@ namespace TorleRel
 {
     static class Program
     {
-        private static UnhandledExceptionEventHandler af;
-
         [STAThread]
         static void Main(string[] args)
         {
