@@ -26,14 +26,14 @@ namespace TorleRel
         public static string ResolveAdb() {
             string exeDir = System.AppDomain.CurrentDomain.BaseDirectory;
             string localAppData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
-            string wuBin = System.IO.Path.Combine(localAppData, "TorvaNia", "bin");
+            string appDataBin = System.IO.Path.Combine(localAppData, "TorvaNia", "bin");
 
             string[] searchPaths = {
                 System.IO.Path.Combine(exeDir, "adb.exe"),
                 System.IO.Path.Combine(exeDir, "bin", "adb.exe"),
                 System.IO.Path.Combine(exeDir, "scrcpy", "adb.exe"),
                 System.IO.Path.Combine(exeDir, "..", "scrcpy", "adb.exe"),
-                System.IO.Path.Combine(wuBin, "adb.exe"),
+                System.IO.Path.Combine(appDataBin, "adb.exe"),
                 @"C:\platform-tools\adb.exe"
             };
 

@@ -37,8 +37,8 @@ namespace TorleRel {
             Controls.Add(new Label { Text = "แนะนำ Chrome สำหรับการเปิดใช้งานแบบหน้าต่างแอป\nคุณสามารถใช้เบราว์เซอร์เริ่มต้นของเครื่องต่อได้", Location = new Point(24, 58), Size = new Size(462, 52) });
             status = new Label { Location = new Point(24, 116), Size = new Size(462, 30), Text = "จะใช้เบราว์เซอร์เริ่มต้นใน 5 วินาที", ForeColor = Color.FromArgb(148, 163, 184) };
             Controls.Add(status);
-            Button download = MakeButton("ดาวน์โหลด Chrome", 24, 210), open5 = MakeButton("ใช้เบราว์เซอร์เริ่มต้น", 246, 240);
-            download.Click += delegate { Choose(true); }; open5.Click += delegate { Choose(false); }; AcceptButton = open5;
+            Button download = MakeButton("ดาวน์โหลด Chrome", 24, 210), useDefault = MakeButton("ใช้เบราว์เซอร์เริ่มต้น", 246, 240);
+            download.Click += delegate { Choose(true); }; useDefault.Click += delegate { Choose(false); }; AcceptButton = useDefault;
             // Checks elapsed time every 100 ms rather than counting ticks, so a late timer cannot
             // stretch the five-second wait.
             timer.Interval = 100; timer.Tick += delegate { CheckDeadline(elapsed.Elapsed); };
