@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 
 namespace TorleRel
 {
@@ -80,12 +79,7 @@ namespace TorleRel
         public static List<AdbDevice> GetConnectedDevices(string adb) {
             var devices = new List<AdbDevice>();
             try {
-                var psi = new ProcessStartInfo(adb, "devices -l") {
-                    RedirectStandardOutput = true,
-                    UseShellExecute = false,
-                    CreateNoWindow = true
-                };
-                using (BridgeProcessCleanup.OwnedCommand proc = BridgeProcessCleanup.StartCommand(psi.FileName, psi.Arguments)) {
+                using (BridgeProcessCleanup.OwnedCommand proc = BridgeProcessCleanup.StartCommand(adb, "devices -l")) {
                     // Reading all output before waiting avoids a stall when the child fills the
                     // redirected pipe; the 8-second wait then caps the exit delay.
                     string output = proc.StandardOutput.ReadToEnd();

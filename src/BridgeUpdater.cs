@@ -100,7 +100,7 @@ namespace TorleRel {
         /// If the pid now belongs to a process with another start time, the parent already exited;
         /// this counts as done.
         /// </summary>
-        public bool WaitForParent(int pid, long started) { try { using (Process parent = Process.GetProcessById(pid)) { DateTime actualStarted = parent.StartTime; if (actualStarted.ToUniversalTime().Ticks != started) return true; return parent.WaitForExit(30000); } } catch (ArgumentException) { return true; } }
+        public bool WaitForParent(int pid, long started) { try { using (Process parent = Process.GetProcessById(pid)) { if (parent.StartTime.ToUniversalTime().Ticks != started) return true; return parent.WaitForExit(30000); } } catch (ArgumentException) { return true; } }
         public int Start(string path, string arguments) { child = Process.Start(new ProcessStartInfo(path, arguments) { WorkingDirectory = Path.GetDirectoryName(path), UseShellExecute = false }); return child.Id; }
         public bool WaitForReady(int pid, string readyFile, string nonce) {
             Stopwatch wait = Stopwatch.StartNew();
