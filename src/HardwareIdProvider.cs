@@ -29,7 +29,7 @@ namespace TorleRel
 
             string combined = "";
             try {
-                using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography")) {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography")) {
                     if (key != null) {
                         object guid = key.GetValue("MachineGuid");
                         // The registry value is preferred because it does not depend on the

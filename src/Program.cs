@@ -60,7 +60,7 @@ namespace TorleRel
                 {
                     if (isInTemp)
                     {
-                        System.Windows.Forms.MessageBox.Show("ตรวจพบว่าคุณกำลังเปิดโปรแกรมจากภายในไฟล์ ZIP โดยตรง\n\nกรุณาคลิกขวาที่ไฟล์ 'TorleRel.zip' แล้วเลือก 'Extract All...' (แตกไฟล์ทั้งหมด)\nจากนั้นจึงเปิดโปรแกรมจากโฟลเดอร์ที่แตกไฟล์ออกมาครับ", "MidaNex Desktop Bridge — กรุณาแตกไฟล์ก่อนใช้งาน", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                        MessageBox.Show("ตรวจพบว่าคุณกำลังเปิดโปรแกรมจากภายในไฟล์ ZIP โดยตรง\n\nกรุณาคลิกขวาที่ไฟล์ 'TorleRel.zip' แล้วเลือก 'Extract All...' (แตกไฟล์ทั้งหมด)\nจากนั้นจึงเปิดโปรแกรมจากโฟลเดอร์ที่แตกไฟล์ออกมาครับ", "MidaNex Desktop Bridge — กรุณาแตกไฟล์ก่อนใช้งาน", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         return;
                     }
                 }
@@ -176,7 +176,7 @@ namespace TorleRel
             try
             {
                 string targetUrl = ResolveServerUrl(args);
-                string clientHwid = TorleRel.HardwareIdProvider.GetHardwareId();
+                string clientHwid = HardwareIdProvider.GetHardwareId();
 
                 // กำจัด slash ท้ายบ้าน
                 targetUrl = targetUrl.TrimEnd('/');
