@@ -81,10 +81,10 @@ namespace TorleRel
                                 // These patterns stop at the first quote, so values with escaped
                                 // quotes are cut short. An empty value does not match and the
                                 // field stays "".
-                                Match mS = Regex.Match(json, @"""status""\s*:\s*""([^""]+)""");
-                                Match mM = Regex.Match(json, @"""msg""\s*:\s*""([^""]+)""");
-                                if (mS.Success) stateStatus = mS.Groups[1].Value;
-                                if (mM.Success) stateMsg = mM.Groups[1].Value;
+                                Match statusMatch = Regex.Match(json, @"""status""\s*:\s*""([^""]+)""");
+                                Match msgMatch = Regex.Match(json, @"""msg""\s*:\s*""([^""]+)""");
+                                if (statusMatch.Success) stateStatus = statusMatch.Groups[1].Value;
+                                if (msgMatch.Success) stateMsg = msgMatch.Groups[1].Value;
                             }
                         } catch {}
                         
